@@ -1,16 +1,11 @@
 using ActivitiesInterface;
 using CapabilitiesModule;
-using CapabilitiesModule.Extensions;
 using CommLayerInterface;
-using DbHandler;
-using DbHandler.Queries.UpdateQueries;
 using DevLayer.Activity;
-using FileHandler;
 using NetworkLayout;
 using System;
 using Utility;
 using Utility.EventArgs;
-using ELogger = Languages.ELogger;
 using Languages;
 using CommLayer.InterfaceProxy;
 

@@ -268,6 +268,9 @@ namespace DevLayer
         }
 
         /// <inheritdoc />
+        public int ProgressEndValue { get; set; }
+
+        /// <inheritdoc />
         public bool AbortInitializationSupported
         {
             get
@@ -535,7 +538,7 @@ namespace DevLayer
             // and is held in a field until it reports completion.
             this._storeToEepromStrategy = ProtocolFactory.CreateProtocolForNode(this._deviceNode, this.DeviceProperties.StoreSubmbToNvram ?? StoreSubmbToNvram.No);
             this._storeToEepromStrategy.StoreDataToEepromCompleted += this.FinalizeMemorybankWrite_Done;
-            this._storeToEepromStrategy.Store(this._deviceNode);
+            this._storeToEepromStrategy.Start(this._deviceNode);
         }
 
         /// <inheritdoc />
@@ -984,6 +987,14 @@ namespace DevLayer
             // one event.
             this._commInit.CommFinalizeDone -= this.CommInit_FinalizationDone;
             OnFinalizationDone(e);
+        }
+
+        /// <summary>
+        /// Used to throw DeviceInitializedEvent event.
+        /// </summary>
+        private void OnDeviceInitialized()
+        {
+            this.DeviceInitializedEvent?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using CommLayer;
-using CommLayer.DataCollector;
 using CommLayerInterface;
 using DatabaseHandler;
 using DeviceLayerInterface;
@@ -63,6 +62,25 @@ namespace DevLayer
 		private readonly ShortAddressAssigner _shortAddressHandler;
 
 		#endregion //Private Fields
+
+		/// <summary>
+		/// Creates the device layer on the communication manager that the protocols use as well.
+		/// </summary>
+		private DeviceLayer()
+		{
+			_commManager = CommunicationManager.Instance;
+			_mbLoader = new MemoryBankLoader(_commManager);
+			_shortAddressHandler = new ShortAddressAssigner(_commManager);
+			_physicalDevices = new Dictionary<CommType, Dictionary<NetworkNode, IDevice>>();
+			_virtualDevices = new Dictionary<CommType, Dictionary<NetworkNode, IDevice>>();
+			foreach (CommType commType in Enum.GetValues(typeof(CommType)))
+			{
+				_physicalDevices[commType] = new Dictionary<NetworkNode, IDevice>();
+				_virtualDevices[commType] = new Dictionary<NetworkNode, IDevice>();
+			}
+			_selectedDevice = new Dictionary<CommType, IDevice>();
+			_fireEvents = Constants.CTRUE;
+		}
 
 		#region Events
 

@@ -79,7 +79,7 @@ namespace DevLayer
 
             // The built-in resource becomes the preferred layout and replaces any previously
             // loaded one.
-            _preferredMemoryLayout.Initialize(Resources.ResourceText01);
+            _preferredMemoryLayout.Initialize(Resources.DefaultMb0Layout);
             PreferredMemoryBankSource = MbFileSource.WmDefault;
 
             //Maybe we don't need to fire the events now if we don't show the Memory Bank file anymore.

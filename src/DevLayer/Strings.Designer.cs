@@ -262,5 +262,95 @@ namespace DevLayer {
                 return ResourceManager.GetString("SYS_FLASH_FAILED", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to WARN_.
+        /// </summary>
+        internal static string C_WarnResourceIdPrefix {
+            get {
+                return ResourceManager.GetString("C_WarnResourceIdPrefix", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to en.
+        /// </summary>
+        internal static string C_CultureInfoName {
+            get {
+                return ResourceManager.GetString("C_CultureInfoName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Closing the communication failed..
+        /// </summary>
+        internal static string CFA_Failure {
+            get {
+                return ResourceManager.GetString("CFA_Failure", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Resetting the short address of {0}..
+        /// </summary>
+        internal static string ResetShortAddressActivity_ResettingShortAddress_Log {
+            get {
+                return ResourceManager.GetString("ResetShortAddressActivity_ResettingShortAddress_Log", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Device identifier: .
+        /// </summary>
+        internal static string DeviceIdentifier {
+            get {
+                return ResourceManager.GetString("DeviceIdentifier", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Device version: .
+        /// </summary>
+        internal static string DeviceVersion {
+            get {
+                return ResourceManager.GetString("DeviceVersion", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Device name: .
+        /// </summary>
+        internal static string DeviceName {
+            get {
+                return ResourceManager.GetString("DeviceName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Firmware version: .
+        /// </summary>
+        internal static string DeviceFirmwareVersion {
+            get {
+                return ResourceManager.GetString("DeviceFirmwareVersion", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Firmware release level: .
+        /// </summary>
+        internal static string DeviceFirmwareReleaseLevel {
+            get {
+                return ResourceManager.GetString("DeviceFirmwareReleaseLevel", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Hardware version: .
+        /// </summary>
+        internal static string DeviceHardwareVersion {
+            get {
+                return ResourceManager.GetString("DeviceHardwareVersion", resourceCulture);
+            }
+        }
     }
 }

@@ -40,7 +40,7 @@ namespace DevLayer.Activity
                         FinishAsUnsuccessful(
                             InitializeFinalizeCommunicationActivityStep.Finalizing,
                             ActivitiesInterface.ExitCode.CommunicationFinalizationFailed,
-                            Languages.Resources.DeviceLayer_Activity_InitializeCommunicationActivity_ReadMemoryBankFailedNonTranslated
+                            Languages.Resources.ComponentStrings.DeviceLayer_Activity_InitializeCommunicationActivity_ReadMemoryBankFailedNonTranslated
                         );
 
                         // Returning here keeps the success branch below from also running for the

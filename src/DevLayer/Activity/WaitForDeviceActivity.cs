@@ -59,7 +59,7 @@ namespace DevLayer.Activity
         /// </summary>
         private void OnStorageChanged(object sender, EventArgs eventArgs)
         {
-            if (ActivityContent.UserAction == IAction.Cancel)
+            if (ActivityContent.UserAction == WaitForDeviceActionActivityStep.Cancel)
             {   Canceling = true;
             }
         }

@@ -100,5 +100,14 @@ namespace DevLayer.Properties {
                 return ResourceManager.GetString("FlashingFailed", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to the layout of DALI memory bank 0.
+        /// </summary>
+        internal static string DefaultMb0Layout {
+            get {
+                return ResourceManager.GetString("DefaultMb0Layout", resourceCulture);
+            }
+        }
     }
 }
