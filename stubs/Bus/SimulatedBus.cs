@@ -15,6 +15,11 @@ namespace DaliBus
         private static readonly object _lock = new object();
         private static readonly List<SimulatedDevice> _devices = new List<SimulatedDevice>();
         private static readonly Dictionary<CommType, Layout> _layouts = new Dictionary<CommType, Layout>();
+        /// <summary>
+        /// How long an answer takes at least, from the request on; as on a real bus, the caller has
+        /// returned and subscribed by then.
+        /// </summary>
+        private static readonly TimeSpan Latency = TimeSpan.FromMilliseconds(10);
         private static readonly ManualResetEventSlim _answersFlow = new ManualResetEventSlim(true);
         private static BlockingCollection<Action> _answers;
         private static Thread _answerThread;
@@ -109,7 +114,13 @@ namespace DaliBus
         /// </summary>
         internal static void Post(Action answer)
         {
-            _answers.Add(answer);
+            var due = DateTime.UtcNow + Latency;
+            _answers.Add(() =>
+            {
+                var wait = due - DateTime.UtcNow;
+                if (wait > TimeSpan.Zero) Thread.Sleep(wait);
+                answer();
+            });
         }
 
         private static void StartAnswerThread()
