@@ -1,5 +1,9 @@
+using System;
+using System.IO;
 using System.Linq;
 using CapabilitiesModule;
+using DaliBus;
+using DatabaseHandler;
 using DeviceLayerInterface;
 using NetworkLayout;
 using Xunit;
@@ -8,7 +12,10 @@ namespace DevLayer.Tests
 {
     public class LoadDevicesTests : Bench
     {
-        private static DeviceNode Node(NetworkNode root, string name, string version, byte address)
+        /// <summary>
+        /// An identified DALI node of an LED driver under the root.
+        /// </summary>
+        internal static DeviceNode Node(NetworkNode root, string name, string version, byte address)
         {
             var node = new DeviceNode(ProtocolType.Dali)
             {
@@ -22,18 +29,25 @@ namespace DevLayer.Tests
             return node;
         }
 
+        internal static Device DeviceAt(NetworkNode node)
+        {
+            return DeviceLayer.GetInstance.GetPhysicalDevices().Cast<Device>().Single(d => d.Node == node);
+        }
+
         [Fact]
         public void Every_identified_node_becomes_a_device_with_its_catalogue_data()
         {
             Catalogue.Product(1, "Driver 40", "1.0", layout: "<MemoryMap />")
                 .Level(1, 2, "S9026").Level(1, 4, "Owner")
                 .Feature(1, "Aoc", value: 3, script: "aoc.js", accessLevel: 2)
+                .Feature(1, "Clo", expert: false)
                 .FeatureParameter(1, "Aoc", "Min", "100").FeatureParameter(1, "Aoc", "Max", "700")
                 .DeviceParameter(1, "StoreSubmbToNvram", "DaliDevice")
                 .Product(2, "Driver 75", "2.1");
             var root = new NetworkNode(ProtocolType.Dali);
             var first = Node(root, "Driver 40", "1.0", 0);
             var second = Node(root, "Driver 75", "2.1", 1);
+            root.Nodes.Add(new DeviceNode(ProtocolType.Dali) { Name = "Driver 40", Version = "1.0" });
             var layer = DeviceLayer.GetInstance;
             var loaded = 0;
             layer.DevicesLoaded += (s, e) => loaded++;
@@ -41,9 +55,8 @@ namespace DevLayer.Tests
             layer.LoadDevices(root, ApplicationProfile.Expert);
 
             Assert.Equal(1, loaded);
-            var devices = layer.GetPhysicalDevices().Cast<Device>().ToList();
-            Assert.Equal(2, devices.Count);
-            var device = devices.Single(d => d.Node == first);
+            Assert.Equal(2, layer.GetPhysicalDevices().Count);
+            var device = DeviceAt(first);
             Assert.Equal(1, device.DeviceId);
             Assert.Equal("<MemoryMap />", device.MbContent);
             Assert.True(device.DeviceProperties.AccessLevelRequired);
@@ -52,10 +65,108 @@ namespace DevLayer.Tests
             Assert.Equal(100, properties.AocMinCurrent);
             Assert.Equal(700, properties.AocMaxCurrent);
             Assert.True(device.HasFeature("Aoc", 3));
+            Assert.False(device.HasFeature("Clo", null));
             Assert.Equal("aoc.js", device.GetFeatureScriptId("Aoc", 3));
             Assert.Equal(SupportStatus.Supported, first.SupportStatus);
             Assert.True(first.IsInitialized && second.IsInitialized);
-            Assert.Equal(2, devices.Single(d => d.Node == second).DeviceId);
+            var other = DeviceAt(second);
+            Assert.Equal(2, other.DeviceId);
+            Assert.False(other.DeviceProperties.AccessLevelRequired);
+        }
+
+        [Fact]
+        public void Engineering_sees_the_features_of_its_own_profile()
+        {
+            Catalogue.Product(1, "Driver 40", "1.0")
+                .Feature(1, "Aoc").Feature(1, "Clo", expert: false).Feature(1, "Alo", engineering: false);
+            var root = new NetworkNode(ProtocolType.Dali);
+            var node = Node(root, "Driver 40", "1.0", 0);
+
+            DeviceLayer.GetInstance.LoadDevices(root, ApplicationProfile.Engineering);
+
+            var device = DeviceAt(node);
+            Assert.True(device.HasFeature("Aoc", null));
+            Assert.True(device.HasFeature("Clo", null));
+            Assert.False(device.HasFeature("Alo", null));
+        }
+
+        [Fact]
+        public void A_malformed_catalogue_value_stops_the_load_with_earlier_values_kept()
+        {
+            Catalogue.Product(1, "Driver 40", "1.0")
+                .FeatureParameter(1, "Aoc", "Min", "100").FeatureParameter(1, "Aoc", "Max", "7OO")
+                .Product(2, "Driver 75", "2.1").DeviceParameter(2, "StoreSubmbToNvram", "Sometimes");
+            var layer = DeviceLayer.GetInstance;
+            var loaded = 0;
+            layer.DevicesLoaded += (s, e) => loaded++;
+            var root = new NetworkNode(ProtocolType.Dali);
+            var node = Node(root, "Driver 40", "1.0", 0);
+
+            Assert.Throws<FormatException>(() => layer.LoadDevices(root, ApplicationProfile.Expert));
+            Assert.Equal(100, ((DeviceProperties)DeviceAt(node).DeviceProperties).AocMinCurrent);
+            Assert.False(node.IsInitialized);
+
+            layer.ClearDevices();
+            root = new NetworkNode(ProtocolType.Dali);
+            node = Node(root, "Driver 75", "2.1", 1);
+            Assert.Throws<ArgumentException>(() => layer.LoadDevices(root, ApplicationProfile.Expert));
+            Assert.False(node.IsInitialized);
+            Assert.Equal(0, loaded);
+        }
+
+        [Fact]
+        public void A_missing_or_broken_catalogue_surfaces_as_DatabaseException()
+        {
+            var layer = DeviceLayer.GetInstance;
+            var root = new NetworkNode(ProtocolType.Dali);
+            Node(root, "Driver 40", "1.0", 0);
+
+            SqliteDatabaseHandler.DatabaseFile = Catalogue.File + ".missing";
+            Assert.Throws<DatabaseException>(() => layer.LoadDevices(root, ApplicationProfile.Expert));
+            Assert.Empty(layer.GetPhysicalDevices());
+
+            // A file without the catalogue's tables fails at the first query.
+            SqliteDatabaseHandler.DatabaseFile = Catalogue.File + ".empty";
+            File.WriteAllBytes(SqliteDatabaseHandler.DatabaseFile, new byte[0]);
+            var e = Assert.Throws<DatabaseException>(() => layer.LoadDevices(root, ApplicationProfile.Expert));
+            Assert.Equal(DatabaseHandler.Resources.InternalStatic_UnableToRetrieveData, e.Message);
+        }
+
+        [Fact]
+        public void A_product_the_catalogue_lacks_is_read_from_the_device_unless_aborted()
+        {
+            var onBus = Driver("Foreign", "9.9", 5);
+            onBus.Features.Add(new FeatureResult(new FeatureSettings("Clo", 0, null), "clo.js"));
+            var layer = DeviceLayer.GetInstance;
+            var loaded = 0;
+            layer.DevicesLoaded += (s, e) => loaded++;
+            var root = new NetworkNode(ProtocolType.Dali);
+            var node = Node(root, "Foreign", "9.9", 5);
+
+            layer.LoadDevices(root, ApplicationProfile.Expert);
+
+            WaitUntil(() => loaded == 1, "DevicesLoaded");
+            var device = DeviceAt(node);
+            Assert.True(device.HasFeature("Clo", null));
+            Assert.Empty(device.GetFeaturesFromDatabase());
+            Assert.Null(device.MbContent);
+            Assert.Equal(DeviceState.NoDriver, device.State);
+            Assert.Equal(SupportStatus.NotSupported, node.SupportStatus);
+            Assert.True(node.IsInitialized);
+
+            // An abort while the device is read: the load still ends, and no device is initialized.
+            layer.ClearDevices();
+            root = new NetworkNode(ProtocolType.Dali);
+            node = Node(root, "Foreign", "9.9", 5);
+            var next = Node(root, "Foreign", "9.9", 6);
+            SimulatedBus.HoldAnswers = true;
+            layer.LoadDevices(root, ApplicationProfile.Expert);
+            layer.AbortLoadDevices(false);
+            SimulatedBus.HoldAnswers = false;
+
+            WaitUntil(() => loaded == 2, "DevicesLoaded after the abort");
+            Assert.False(node.IsInitialized || next.IsInitialized);
+            Assert.False(DeviceAt(node).HasFeature("Clo", null));
         }
     }
 }
