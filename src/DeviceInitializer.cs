@@ -102,6 +102,7 @@ internal class DeviceInitializer
         // writable banks is the default.
         _initializeMemoryBanksToWrite = membanksToWrite;
         _initializeWritableMemoryBanks = writableMemoryBanks;
+        _initializationEventArgs = null;
 
         // Without an init sequence the chain starts at the access level step, which then leads on
         // to dirty bytes and NextSteps, so CommInitializeDone is still raised.
