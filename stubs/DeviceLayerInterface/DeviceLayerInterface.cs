@@ -79,7 +79,7 @@ namespace DeviceLayerInterface
     public class DeviceProperties : IDeviceProperties
     {
         public bool AccessLevelRequired { get; set; }
-        public bool SupportsWriteProtectionError { get; }
+        public bool SupportsWriteProtectionError { get; set; }
         public StoreSubmbToNvram? StoreSubmbToNvram { get; set; }
         public bool IsHidDevice { get; set; }
         public bool IsControlDevice { get; set; }

@@ -77,6 +77,31 @@ namespace DevLayer.Tests
             return purpose;
         }
 
+        /// <summary>
+        /// An identified DALI node of an LED driver under the root.
+        /// </summary>
+        protected static DeviceNode Node(NetworkNode root, string name, string version, byte address)
+        {
+            var node = new DeviceNode(ProtocolType.Dali)
+            {
+                Name = name,
+                Version = version,
+                Address = new DaliAddress(address),
+                IsIdentificationDone = true,
+                DeviceType = { NetworkLayout.DeviceType.Led }
+            };
+            root.Nodes.Add(node);
+            return node;
+        }
+
+        /// <summary>
+        /// The loaded physical device of a node.
+        /// </summary>
+        protected static Device DeviceAt(NetworkNode node)
+        {
+            return DeviceLayer.GetInstance.GetPhysicalDevices().Cast<Device>().Single(d => d.Node == node);
+        }
+
         protected static SimulatedDevice Driver(string name, string version, byte? shortAddress, uint randomAddress = 0)
         {
             var device = new SimulatedDevice(name, version, DeviceType.Led)

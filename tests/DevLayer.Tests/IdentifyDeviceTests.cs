@@ -120,7 +120,7 @@ namespace DevLayer.Tests
         }
 
         [Fact]
-        public void Unsupported_versions_then_unlisted_products_are_refused()
+        public void Unsupported_versions_unlisted_products_and_write_protection_errors_are_refused()
         {
             Catalogue.Product(1, "Driver 40", "1.0");
             var driver = Driver("Driver 40", "1.0", null, 3);
@@ -144,7 +144,17 @@ namespace DevLayer.Tests
             Assert.IsType<FailurePurpose>(Identify(content));
             Assert.Equal(Step(ActivityComponentErrorCode.DeviceLayerUnsupportedDeviceFailure), content.StepAndGuiMessage);
 
+            // A listed device that reports write-protection errors is not supported either.
             content.SupportedDevicesCollection.Items.Add(new SupportedDevice("D40", "Driver 40", "1.0"));
+            var layer = DeviceLayer.GetInstance;
+            EventHandler protect = (s, e) => layer.GetPhysicalDevices()
+                .ForEach(d => ((DeviceProperties)d.DeviceProperties).SupportsWriteProtectionError = true);
+            layer.DevicesLoaded += protect;
+            content.StepAndGuiMessage = null;
+            Assert.IsType<FailurePurpose>(Identify(content));
+            layer.DevicesLoaded -= protect;
+            Assert.Equal(Step(ActivityComponentErrorCode.DeviceLayerUnsupportedDeviceFailure), content.StepAndGuiMessage);
+
             driver.ShortAddress = null;
             Assert.IsType<SuccessPurpose>(Identify(content));
             Assert.Same(DeviceLayer.GetInstance.GetPhysicalDevices().Single(), content.ReadDevice);

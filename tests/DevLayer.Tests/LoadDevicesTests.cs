@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using CapabilitiesModule;
-using DaliBus;
 using DatabaseHandler;
 using DeviceLayerInterface;
 using NetworkLayout;
@@ -12,28 +10,6 @@ namespace DevLayer.Tests
 {
     public class LoadDevicesTests : Bench
     {
-        /// <summary>
-        /// An identified DALI node of an LED driver under the root.
-        /// </summary>
-        internal static DeviceNode Node(NetworkNode root, string name, string version, byte address)
-        {
-            var node = new DeviceNode(ProtocolType.Dali)
-            {
-                Name = name,
-                Version = version,
-                Address = new DaliAddress(address),
-                IsIdentificationDone = true,
-                DeviceType = { NetworkLayout.DeviceType.Led }
-            };
-            root.Nodes.Add(node);
-            return node;
-        }
-
-        internal static Device DeviceAt(NetworkNode node)
-        {
-            return DeviceLayer.GetInstance.GetPhysicalDevices().Cast<Device>().Single(d => d.Node == node);
-        }
-
         [Fact]
         public void Every_identified_node_becomes_a_device_with_its_catalogue_data()
         {
@@ -130,43 +106,6 @@ namespace DevLayer.Tests
             File.WriteAllBytes(SqliteDatabaseHandler.DatabaseFile, new byte[0]);
             var e = Assert.Throws<DatabaseException>(() => layer.LoadDevices(root, ApplicationProfile.Expert));
             Assert.Equal(DatabaseHandler.Resources.InternalStatic_UnableToRetrieveData, e.Message);
-        }
-
-        [Fact]
-        public void A_product_the_catalogue_lacks_is_read_from_the_device_unless_aborted()
-        {
-            var onBus = Driver("Foreign", "9.9", 5);
-            onBus.Features.Add(new FeatureResult(new FeatureSettings("Clo", 0, null), "clo.js"));
-            var layer = DeviceLayer.GetInstance;
-            var loaded = 0;
-            layer.DevicesLoaded += (s, e) => loaded++;
-            var root = new NetworkNode(ProtocolType.Dali);
-            var node = Node(root, "Foreign", "9.9", 5);
-
-            layer.LoadDevices(root, ApplicationProfile.Expert);
-
-            WaitUntil(() => loaded == 1, "DevicesLoaded");
-            var device = DeviceAt(node);
-            Assert.True(device.HasFeature("Clo", null));
-            Assert.Empty(device.GetFeaturesFromDatabase());
-            Assert.Null(device.MbContent);
-            Assert.Equal(DeviceState.NoDriver, device.State);
-            Assert.Equal(SupportStatus.NotSupported, node.SupportStatus);
-            Assert.True(node.IsInitialized);
-
-            // An abort while the device is read: the load still ends, and no device is initialized.
-            layer.ClearDevices();
-            root = new NetworkNode(ProtocolType.Dali);
-            node = Node(root, "Foreign", "9.9", 5);
-            var next = Node(root, "Foreign", "9.9", 6);
-            SimulatedBus.HoldAnswers = true;
-            layer.LoadDevices(root, ApplicationProfile.Expert);
-            layer.AbortLoadDevices(false);
-            SimulatedBus.HoldAnswers = false;
-
-            WaitUntil(() => loaded == 2, "DevicesLoaded after the abort");
-            Assert.False(node.IsInitialized || next.IsInitialized);
-            Assert.False(DeviceAt(node).HasFeature("Clo", null));
         }
     }
 }

@@ -3,7 +3,6 @@ using CapabilitiesModule;
 using DeviceLayerInterface;
 using NetworkLayout;
 using Xunit;
-using static DevLayer.Tests.LoadDevicesTests;
 
 namespace DevLayer.Tests
 {

@@ -27,13 +27,7 @@ namespace DevLayer.Tests
             var root = new NetworkNode(ProtocolType.Dali);
             foreach (var device in devices)
             {
-                root.Nodes.Add(new DeviceNode(ProtocolType.Dali)
-                {
-                    Name = device.ProductName,
-                    Version = device.Version,
-                    Address = new DaliAddress(device.ShortAddress.Value),
-                    IsIdentificationDone = true
-                });
+                Node(root, device.ProductName, device.Version, device.ShortAddress.Value);
             }
 
             return root;
@@ -62,11 +56,6 @@ namespace DevLayer.Tests
             {
                 layer.DevicesLoaded -= count;
             }
-        }
-
-        private static Device DeviceAt(NetworkNode node)
-        {
-            return DeviceLayer.GetInstance.GetPhysicalDevices().Cast<Device>().Single(d => d.Node == node);
         }
 
         [Fact]
