@@ -15,18 +15,21 @@ namespace DaliBus
         private static readonly object _lock = new object();
         private static readonly List<SimulatedDevice> _devices = new List<SimulatedDevice>();
         private static readonly Dictionary<CommType, Layout> _layouts = new Dictionary<CommType, Layout>();
+
         /// <summary>
         /// How long an answer takes at least, from the request on; as on a real bus, the caller has
         /// returned and subscribed by then.
         /// </summary>
-        private static readonly TimeSpan Latency = TimeSpan.FromMilliseconds(10);
+        private static readonly TimeSpan _latency = TimeSpan.FromMilliseconds(10);
         private static readonly ManualResetEventSlim _answersFlow = new ManualResetEventSlim(true);
-        private static BlockingCollection<Action> _answers;
-        private static Thread _answerThread;
+        private static readonly BlockingCollection<Action> _answers;
+        private static readonly Thread _answerThread;
 
         static SimulatedBus()
         {
-            StartAnswerThread();
+            _answers = new BlockingCollection<Action>();
+            _answerThread = new Thread(DeliverAnswers) { IsBackground = true, Name = "Simulated bus" };
+            _answerThread.Start();
             CreateLayouts();
         }
 
@@ -74,12 +77,7 @@ namespace DaliBus
             {
                 var delivered = new ManualResetEventSlim(false);
                 Post(delivered.Set);
-                if (!delivered.Wait(TimeSpan.FromSeconds(5)))
-                {
-                    // The answer thread is held up by a handler that never returned: answers go to a
-                    // new one.
-                    StartAnswerThread();
-                }
+                delivered.Wait(TimeSpan.FromSeconds(5));
             }
 
             lock (_lock) _devices.Clear();
@@ -114,7 +112,7 @@ namespace DaliBus
         /// </summary>
         internal static void Post(Action answer)
         {
-            var due = DateTime.UtcNow + Latency;
+            var due = DateTime.UtcNow + _latency;
             _answers.Add(() =>
             {
                 var wait = due - DateTime.UtcNow;
@@ -123,27 +121,20 @@ namespace DaliBus
             });
         }
 
-        private static void StartAnswerThread()
+        private static void DeliverAnswers()
         {
-            var answers = new BlockingCollection<Action>();
-            var thread = new Thread(() =>
+            foreach (var answer in _answers.GetConsumingEnumerable())
             {
-                foreach (var answer in answers.GetConsumingEnumerable())
+                try
                 {
-                    try
-                    {
-                        _answersFlow.Wait();
-                        answer();
-                    }
-                    catch (Exception e)
-                    {
-                        Console.Error.WriteLine("Bus stand-in: an answer handler failed: " + e);
-                    }
+                    _answersFlow.Wait();
+                    answer();
                 }
-            }) { IsBackground = true, Name = "Simulated bus" };
-            _answers = answers;
-            _answerThread = thread;
-            thread.Start();
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine("Bus stand-in: an answer handler failed: " + e);
+                }
+            }
         }
 
         private static void CreateLayouts()
