@@ -1,6 +1,7 @@
 // Stand-in for the maker's communication layer (CommLayer): it sends requests to the devices of the
 // bus stand-in that a node's address reaches, and delivers their answers on the bus thread.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using CommLayerInterface;
@@ -79,7 +80,7 @@ namespace CommLayer
         /// is reported first, then the answer.
         /// </summary>
         private static void Send(NetworkNode node, Action<int> transactionIdAssigned, Action<CommunicationMessage> callback,
-            Func<int, System.Collections.Generic.List<SimulatedDevice>, CommunicationMessage> request)
+            Func<int, List<SimulatedDevice>, CommunicationMessage> request)
         {
             var transactionId = Interlocked.Increment(ref _lastTransactionId);
             SimulatedBus.Post(() =>
@@ -90,7 +91,7 @@ namespace CommLayer
             });
         }
 
-        private static CommunicationResult Combine(System.Collections.Generic.List<CommunicationResult> results)
+        private static CommunicationResult Combine(List<CommunicationResult> results)
         {
             if (!results.Any()) return CommunicationResult.NoAnswer;
             return results.All(r => r == CommunicationResult.Ok) ? CommunicationResult.Ok : CommunicationResult.Refused;

@@ -102,6 +102,26 @@ namespace DevLayer.Tests
             return DeviceLayer.GetInstance.GetPhysicalDevices().Cast<Device>().Single(d => d.Node == node);
         }
 
+        /// <summary>
+        /// Loads a simulated device into the device layer the way the host does after identification.
+        /// </summary>
+        protected static Device Load(SimulatedDevice simulated, ProtocolType type = ProtocolType.Dali)
+        {
+            var root = new NetworkNode(type);
+            var node = new DeviceNode(type)
+            {
+                Name = simulated.ProductName,
+                Version = simulated.Version,
+                Address = simulated.ShortAddress == null ? null : new DaliAddress(simulated.ShortAddress.Value),
+                NodeInfo = new NodeInfo(simulated.DeviceIdentifier, simulated.HardwareVersion),
+                IsIdentificationDone = true,
+                DeviceType = { NetworkLayout.DeviceType.Led }
+            };
+            root.Nodes.Add(node);
+            DeviceLayer.GetInstance.LoadDevices(root, DeviceLayerInterface.ApplicationProfile.Expert);
+            return DeviceAt(node);
+        }
+
         protected static SimulatedDevice Driver(string name, string version, byte? shortAddress, uint randomAddress = 0)
         {
             var device = new SimulatedDevice(name, version, DeviceType.Led)

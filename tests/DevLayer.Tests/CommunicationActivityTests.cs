@@ -53,7 +53,7 @@ namespace DevLayer.Tests
         public void Initializing_succeeds_fails_or_is_cancelled_as_the_opening_ends()
         {
             var simulated = Openable();
-            var device = LoadedDevice.Of(simulated);
+            var device = Load(simulated);
             var content = new InitializeFinalizeCommunicationActivityContent();
 
             Assert.IsType<SuccessPurpose>(RunHeld(new InitializeCommunicationActivity(content, false)));
@@ -85,7 +85,7 @@ namespace DevLayer.Tests
             var simulated = Openable("DaliDevice");
             simulated.MemoryBanks[0x5600] = new byte[5];
             simulated.IsOpen = true;
-            var device = LoadedDevice.Of(simulated);
+            var device = Load(simulated);
             device.ProgressEndValue = 3;
             var content = new InitializeFinalizeCommunicationActivityContent { WriteDevice = device, BatchProgress = 1 };
             bool? openAtStore = null;
@@ -115,7 +115,7 @@ namespace DevLayer.Tests
         {
             var simulated = OnNfc();
             simulated.WriteProtectedBanks.AddRange(new ushort[] { 3, 4 });
-            var device = LoadedDevice.Of(simulated, ProtocolType.Osp);
+            var device = Load(simulated, ProtocolType.Osp);
             var content = new InitializeFinalizeCommunicationActivityContent { CommunicationType = CommType.Nfc, WriteDevice = device };
 
             Assert.IsType<SuccessPurpose>(RunHeld(new InitializeNfcCommunicationActivity(content, false)));
@@ -145,7 +145,7 @@ namespace DevLayer.Tests
         {
             var simulated = OnNfc();
             simulated.ReportsWarning = true;
-            var device = LoadedDevice.Of(simulated, ProtocolType.Osp);
+            var device = Load(simulated, ProtocolType.Osp);
             device.ProgressEndValue = 2;
             var content = new InitializeFinalizeCommunicationActivityContent { CommunicationType = CommType.Nfc, WriteDevice = device };
 

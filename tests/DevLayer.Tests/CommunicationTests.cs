@@ -30,7 +30,7 @@ namespace DevLayer.Tests
         public void Opening_unlocks_the_device_and_marks_its_banks_and_closing_locks_it_again()
         {
             var simulated = Openable();
-            var device = LoadedDevice.Of(simulated);
+            var device = Load(simulated);
 
             var opened = Open(device, new List<ushort> { 1, 2 }, new List<ushort> { 1, 2, 3 });
 
@@ -53,7 +53,7 @@ namespace DevLayer.Tests
         public void A_refused_opening_or_dirty_bytes_fail_and_an_aborted_opening_is_cancelled()
         {
             var simulated = Openable();
-            var device = LoadedDevice.Of(simulated);
+            var device = Load(simulated);
 
             simulated.Opens = false;
             Assert.False(Open(device, new List<ushort> { 1 }).Result);
@@ -94,8 +94,8 @@ namespace DevLayer.Tests
             var slc = Driver("Slc", "1.0", 0);
             slc.MemoryBanks[0xC802] = new byte[20];
             var plain = Driver("Plain", "1.0", 1);
-            var slcDevice = LoadedDevice.Of(slc);
-            var plainDevice = LoadedDevice.Of(plain);
+            var slcDevice = Load(slc);
+            var plainDevice = Load(plain);
 
             Assert.True(slcDevice.FinalizeMemorybankWriteRequired());
             Assert.False(plainDevice.FinalizeMemorybankWriteRequired());

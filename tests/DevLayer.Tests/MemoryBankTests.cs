@@ -10,29 +10,6 @@ using Xunit;
 
 namespace DevLayer.Tests
 {
-    /// <summary>
-    /// Loads simulated devices into the device layer the way the host does after identification.
-    /// </summary>
-    internal static class LoadedDevice
-    {
-        internal static Device Of(SimulatedDevice simulated, ProtocolType type = ProtocolType.Dali)
-        {
-            var root = new NetworkNode(type);
-            var node = new DeviceNode(type)
-            {
-                Name = simulated.ProductName,
-                Version = simulated.Version,
-                Address = simulated.ShortAddress == null ? null : new DaliAddress(simulated.ShortAddress.Value),
-                NodeInfo = new NodeInfo(simulated.DeviceIdentifier, simulated.HardwareVersion),
-                IsIdentificationDone = true,
-                DeviceType = { NetworkLayout.DeviceType.Led }
-            };
-            root.Nodes.Add(node);
-            DeviceLayer.GetInstance.LoadDevices(root, ApplicationProfile.Expert);
-            return (Device)DeviceLayer.GetInstance.GetPhysicalDevices().Single(d => d.Node == node);
-        }
-    }
-
     public class MemoryBankTests : Bench
     {
         private const string Layout =
@@ -55,7 +32,7 @@ namespace DevLayer.Tests
             Catalogue.Product(1, "Driver 40", "1.0", layout: Layout);
             var simulated = Driver("Driver 40", "1.0", 0);
             simulated.MemoryBanks[1] = new byte[12];
-            var device = LoadedDevice.Of(simulated);
+            var device = Load(simulated);
             var layer = DeviceLayer.GetInstance;
             layer.SetSelectedDevice(device.Node);
             var loader = (MemoryBankLoader)layer.MemBankLoader;
