@@ -342,9 +342,7 @@ namespace DevLayer
                 throw new IOException(string.Format("Device does not have feature {0}.", featureId));
             }
 
-            // This lookup matches on FeatureId alone. When several entries share the ID with
-            // different extensions, the first one in list order supplies the script.
-            return _features.First(f => f.FeatureSettings.FeatureId == featureId).FeatureScript;
+            return _features.First(f => f.FeatureSettings.FeatureId == featureId && f.FeatureSettings.FeatureIdExtension == featureIdExtension).FeatureScript;
         }
 
         /// <summary>
@@ -940,7 +938,7 @@ namespace DevLayer
             this._capabilitiesFacade.InitializationDone -= this.AccessControl_InitializationDone;
 
             // Unlike the database path, these are references to the static dictionaries, not
-            // copies, so a later ClearAccessLevels also empties this device's levels.
+            // copies; ClearAccessLevels replaces those dictionaries, so they stay this device's.
             this._levelsByName = CapabilitiesModule.AccessControl.LevelsByName;
             this._levels = CapabilitiesModule.AccessControl.Levels;
             this._features = _capabilitiesFacade.Features;

@@ -269,6 +269,7 @@ namespace DevLayer
 			if (SelectedDevice == null) return;
 
 			SelectedDevice = null;
+			_previousDevice = null;
 			LoadDefaultMB();
 		}
 

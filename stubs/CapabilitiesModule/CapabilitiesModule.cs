@@ -85,8 +85,8 @@ namespace CapabilitiesModule
 
         public static void ClearAccessLevels()
         {
-            Levels.Clear();
-            LevelsByName.Clear();
+            Levels = new Dictionary<int, AccessLevel>();
+            LevelsByName = new Dictionary<string, AccessLevel>();
         }
 
         public static void AddLevel(AccessLevel level)

@@ -12,7 +12,8 @@ namespace DevLayer.Tests
         public void A_loaded_device_answers_feature_queries_from_the_catalogue()
         {
             Catalogue.Product(1, "Driver 40", "1.0")
-                .Feature(1, "Aoc", value: 3, script: "aoc.js").Feature(1, "Clo", script: "clo.js")
+                .Feature(1, "Aoc", value: 3, script: "aoc.js").Feature(1, "Aoc", value: 5, script: "aoc5.js")
+                .Feature(1, "Clo", script: "clo.js")
                 .Feature(1, "Alo", script: "alo.js", expert: false)
                 .FeatureParameter(1, "Aoc", "Min", "100");
             var root = new NetworkNode(ProtocolType.Dali);
@@ -25,6 +26,7 @@ namespace DevLayer.Tests
             Assert.True(device.HasFeature("Clo", null));
             Assert.False(device.HasFeature("Clo", 0));
             Assert.Equal("clo.js", device.GetFeatureScriptId("Clo", null));
+            Assert.Equal("aoc5.js", device.GetFeatureScriptId("Aoc", 5));
             Assert.Throws<IOException>(() => device.GetFeatureScriptId("Aoc", 4));
             Assert.Throws<IOException>(() => device.GetFeatureScriptId("Alo", null));
 
@@ -33,9 +35,9 @@ namespace DevLayer.Tests
             Assert.Null(device.GetFeatureParameters("Clo"));
             Assert.False(device.HasFeatureParameters("Clo"));
 
-            Assert.Equal(new[] { "Aoc 3", "Clo " },
+            Assert.Equal(new[] { "Aoc 3", "Aoc 5", "Clo " },
                 device.Features.Select(f => f.FeatureId + " " + f.FeatureIdExtension));
-            Assert.Equal(new[] { "Aoc 3 aoc.js", "Clo  clo.js" }, device.GetFeaturesFromDatabase()
+            Assert.Equal(new[] { "Aoc 3 aoc.js", "Aoc 5 aoc5.js", "Clo  clo.js" }, device.GetFeaturesFromDatabase()
                 .Select(f => f.FeatureSettings.FeatureId + " " + f.FeatureSettings.FeatureIdExtension + " " + f.FeatureScript));
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using ActivitiesInterface;
 using ActivityContents;
@@ -222,14 +223,24 @@ namespace DevLayer.Tests
             Assert.IsType<SuccessPurpose>(Identify(content, ignoreWarnings: true));
             Assert.Equal(UserAction.Accept, content.UserAction);
             Assert.Equal((byte?)0, configured.ShortAddress);
+        }
 
-            // Neither CommissionAll nor multiple-device configuring: the step ends at once.
-            SimulatedBus.Remove(other);
-            place();
-            content = new IdentifyDeviceActivityContent();
-            Assert.IsType<FailurePurpose>(Identify(content));
+        [Fact]
+        public void A_single_configured_device_without_CommissionAll_ends_the_step_once_with_no_device_chosen()
+        {
+            Catalogue.Product(1, "Driver 40", "1.0");
+            Driver("Driver 40", "1.0", 20, 3);
+            var content = new IdentifyDeviceActivityContent();
+            var activity = new IdentifyDeviceActivity(content, false, false, ApplicationProfile.Expert);
+            var purposes = new List<Purpose>();
+            activity.Completed += (sender, purpose) => purposes.Add(purpose);
+
+            Assert.IsType<FailurePurpose>(Run(activity));
+            SimulatedBus.Reset();
+            Assert.IsType<FailurePurpose>(Assert.Single(purposes));
             Assert.Equal(ExitCode.Success, content.LastExitCode);
             Assert.Equal(Step(ActivityComponentErrorCode.Success), content.StepAndGuiMessage);
+            Assert.Null(content.ReadDevice);
         }
     }
 }

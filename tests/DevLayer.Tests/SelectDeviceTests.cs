@@ -35,6 +35,11 @@ namespace DevLayer.Tests
             Assert.False(Known("MB0", "GTIN"));
             Assert.True(AccessControl.LevelsByName.ContainsKey("Owner"));
 
+            // Another device's load leaves the selected device's levels as they were.
+            layer.AddVirtualDevice(Node(new NetworkNode(ProtocolType.Dali), "Driver 75", "2.1", 9), ApplicationProfile.Expert);
+            layer.SelectedDevice.SetAccessLevelsInAccessControl();
+            Assert.Equal(new[] { "Owner" }, AccessControl.LevelsByName.Keys);
+
             layer.SetSelectedDevice(plain);
             Assert.Same(DeviceAt(plain), layer.SelectedDevice);
             Assert.True(Known("MB0", "GTIN"));
@@ -51,6 +56,10 @@ namespace DevLayer.Tests
             layer.ResetSelectedDevice();
             Assert.Null(layer.SelectedDevice);
             Assert.True(Known("MB0", "GTIN"));
+
+            // After a reset the same device can be selected again.
+            layer.SetSelectedDevice(own);
+            Assert.Same(DeviceAt(own), layer.SelectedDevice);
         }
 
         [Fact]

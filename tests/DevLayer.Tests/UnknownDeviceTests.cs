@@ -61,8 +61,9 @@ namespace DevLayer.Tests
         [Fact]
         public void An_unknown_product_is_loaded_from_its_own_features_and_levels()
         {
-            Catalogue.Product(1, "Lamp X", "1.0");
+            Catalogue.Product(1, "Lamp X", "1.0").Product(2, "Driver 40", "1.0").Level(2, 2, "Installer").Level(2, 6, "Factory");
             var root = Root(Unknown(4));
+            Node(root, "Driver 40", "1.0", 5);
 
             Assert.Equal(1, Load(root));
 
@@ -73,7 +74,10 @@ namespace DevLayer.Tests
             Assert.Null(device.MbContent);
             Assert.True(device.HasFeature("Dimming", 2));
             Assert.Equal("dim.js", device.GetFeatureScriptId("Dimming", 2));
-            Assert.True(AccessControl.LevelsByName.ContainsKey("Service"));
+
+            // The catalogue product loaded after it leaves the device's own levels alone.
+            DeviceLayer.GetInstance.SetSelectedDevice(root.Nodes[0]);
+            Assert.Equal(new[] { "Service" }, AccessControl.LevelsByName.Keys);
         }
 
         [Fact]

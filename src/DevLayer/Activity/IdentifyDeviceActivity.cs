@@ -280,10 +280,7 @@ namespace DevLayer.Activity
             {
                 InvokeLoggableEvent(ComponentStrings.ResourceManager.GetString("ES_WarningIgnored", CultureInfo.CreateSpecificCulture("en")), LoggableEventArgs.Levels.High);
                 Exit(IdentifyDeviceActivityStep.IdentifyDevice, ExitCode.Success, ((int)ActivityComponentErrorCode.Success).ToString());
-                // This branch has already called Exit, yet returning true makes the caller also
-                // set the read and write devices and call ProceedToAddressingActivity, so
-                // InvokeDone can be raised twice.
-                return true;
+                return false;
             }
         }
 
