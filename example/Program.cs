@@ -30,8 +30,8 @@ using (var connection = new SQLiteConnection("Data Source=" + file))
     }
     Insert("INSERT INTO Products (DeviceId, Name, Version, SUBMB) VALUES (@p0, @p1, @p2, @p3)", 1, "Driver 40", "1.0", Layout);
     Insert("INSERT INTO Products (DeviceId, Name, Version) VALUES (@p0, @p1, @p2)", 2, "Driver 75", "2.1");
-    Insert("INSERT INTO FeatureParameters (DeviceId, FeatureID, Name, Value) VALUES (@p0, 'Aoc', @p1, @p2)", 1, "Min", "150");
-    Insert("INSERT INTO FeatureParameters (DeviceId, FeatureID, Name, Value) VALUES (@p0, 'Aoc', @p1, @p2)", 1, "Max", "700");
+    Insert("INSERT INTO FeatureParameters (DeviceId, FeatureID, Name, Value) VALUES (@p0, @p1, @p2, @p3)", 1, "Aoc", "Min", "150");
+    Insert("INSERT INTO FeatureParameters (DeviceId, FeatureID, Name, Value) VALUES (@p0, @p1, @p2, @p3)", 1, "Aoc", "Max", "700");
     Insert("INSERT INTO DeviceParameters (DeviceId, Name, Value) VALUES (@p0, @p1, @p2)", 1, "StoreSubmbToNvram", "DaliDevice");
 }
 SqliteDatabaseHandler.DatabaseFile = file;

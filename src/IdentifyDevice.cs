@@ -2,6 +2,7 @@ using ActivitiesInterface;
 using CapabilitiesModule;
 using CommLayerInterface;
 using DevLayer.Activity;
+using FileHandler;
 using NetworkLayout;
 using System;
 using Utility;

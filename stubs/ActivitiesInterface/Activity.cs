@@ -200,14 +200,11 @@ namespace ActivitiesInterface
         public LoggableEventArgs(string message, DateTime time, Levels level, Type type = Type.General)
         {
             Message = message;
-            Time = time;
             Level = level;
             LogType = type;
         }
 
         public string Message { get; }
-
-        public DateTime Time { get; }
 
         public Levels Level { get; }
 

@@ -15,10 +15,7 @@ namespace CapabilitiesModule
     {
         public SimpleAccessLevelPassword(string encryptedPassword)
         {
-            EncryptedPassword = encryptedPassword;
         }
-
-        internal string EncryptedPassword { get; }
     }
 
     public class AccessLevel
@@ -27,7 +24,6 @@ namespace CapabilitiesModule
         {
             ReportingCode = reportingCode;
             Name = name;
-            Password = password;
         }
 
         public AccessLevel(byte reportingCode, SimpleAccessLevelPassword password)
@@ -38,8 +34,6 @@ namespace CapabilitiesModule
         internal byte ReportingCode { get; }
 
         internal string Name { get; }
-
-        internal SimpleAccessLevelPassword Password { get; }
     }
 
     public class AccessLevelSetEventArgs : EventArgs

@@ -102,7 +102,10 @@ namespace DevLayer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to the layout of DALI memory bank 0.
+        ///   Looks up a localized string similar to &lt;MemoryMap BigEndian=&quot;true&quot;&gt;
+        ///  &lt;DataContainer Name=&quot;MB0&quot; Number=&quot;0&quot;&gt;
+        ///    &lt;Field Name=&quot;LastAccessibleMemoryLocation&quot; Address=&quot;0&quot; /&gt;
+        ///  [rest of string was truncated]&quot;;.
         /// </summary>
         internal static string DefaultMb0Layout {
             get {
