@@ -35,11 +35,6 @@ namespace ActivitiesInterface
 
         public Tuple<string, string> StepAndGuiMessage { get; set; }
 
-        /// <summary>
-        /// The user's answer after a failed step: retry it, or cancel the workflow.
-        /// </summary>
-        public bool Retry { get; set; }
-
         public void SetCurrentStep(string step)
         {
             CurrentStep = step;
@@ -77,12 +72,10 @@ namespace ActivitiesInterface
     /// </summary>
     public abstract class Activity
     {
-        private readonly IActivityContent _activityContent;
         private readonly ManualResetEventSlim _interactionCompleted = new ManualResetEventSlim(false);
 
         protected Activity(IActivityContent activityContent, bool waitForUserInput, bool ignoreWarnings = false)
         {
-            _activityContent = activityContent;
             WaitForUserInput = waitForUserInput;
             IgnoreWarnings = ignoreWarnings;
         }
@@ -99,11 +92,13 @@ namespace ActivitiesInterface
 
         protected bool IgnoreWarnings { get; }
 
-        protected bool Terminating { get; private set; }
+        /// <summary>
+        /// The host's shutdown of a running activity is not rebuilt, so this stays false.
+        /// </summary>
+        protected bool Terminating { get; }
 
         public void Reset()
         {
-            Terminating = false;
             _interactionCompleted.Reset();
             ResetActivity();
         }
@@ -111,15 +106,6 @@ namespace ActivitiesInterface
         public void Run()
         {
             RunActivity();
-        }
-
-        /// <summary>
-        /// Asks the activity to stop; a wait for the user ends at once.
-        /// </summary>
-        public void Terminate()
-        {
-            Terminating = true;
-            _interactionCompleted.Set();
         }
 
         /// <summary>
@@ -139,28 +125,19 @@ namespace ActivitiesInterface
             Completed?.Invoke(this, purpose);
         }
 
+        /// <summary>
+        /// Without user input the step fails; with it, the user's answer ends the workflow.
+        /// </summary>
         protected void FinishAsUnsuccessful()
         {
             if (WaitForUserInput)
             {
                 WaitForUserToCompleteInteraction();
-            }
-
-            if (Terminating)
-            {
-                InvokeDone(new TerminatedPurpose());
-            }
-            else if (!WaitForUserInput)
-            {
-                InvokeDone(new FailurePurpose());
-            }
-            else if ((_activityContent as ActivityContent)?.Retry == true)
-            {
-                InvokeDone(new RetryPurpose());
+                InvokeDone(new CancelPurpose());
             }
             else
             {
-                InvokeDone(new CancelPurpose());
+                InvokeDone(new FailurePurpose());
             }
         }
 

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using ActivitiesInterface;
 using CapabilitiesModule;
+using CommLayer;
 using DaliBus;
 using DatabaseHandler;
 using DevLayer;
@@ -60,6 +61,16 @@ namespace DevLayer.Tests
                 if (DateTime.Now > end) Assert.Fail("Timed out waiting for " + what);
                 Thread.Sleep(5);
             }
+        }
+
+        /// <summary>
+        /// Waits until the bus has delivered every answer to the requests made so far.
+        /// </summary>
+        public static void Settle()
+        {
+            var delivered = false;
+            CommunicationManager.Instance.DataContainerRead(null, 0, 0, 0, message => delivered = true);
+            WaitUntil(() => delivered, "the bus to deliver its answers");
         }
 
         /// <summary>

@@ -26,13 +26,7 @@ namespace DevLayer.Tests
             byte address = 0;
             foreach (var product in products)
             {
-                root.Nodes.Add(new DeviceNode(ProtocolType.Dali)
-                {
-                    Name = product.Name,
-                    Version = product.Version,
-                    Address = new DaliAddress(address++),
-                    IsIdentificationDone = true
-                });
+                Node(root, product.Name, product.Version, address++);
             }
 
             layer.LoadDevices(root, ApplicationProfile.Expert);

@@ -1,7 +1,6 @@
 using System.Linq;
 using ActivitiesInterface;
 using ActivityContents;
-using CommLayer;
 using DevLayer.Activity;
 using DeviceLayerInterface;
 using NetworkLayout;
@@ -31,16 +30,6 @@ namespace DevLayer.Tests
         protected static Device Loaded(string name)
         {
             return DeviceLayer.GetInstance.GetPhysicalDevices().Cast<Device>().Single(d => d.DisplayName == name);
-        }
-
-        /// <summary>
-        /// Waits until the bus has delivered every answer to the requests made so far.
-        /// </summary>
-        protected static void Settle()
-        {
-            var delivered = false;
-            CommunicationManager.Instance.DataContainerRead(null, 0, 0, 0, message => delivered = true);
-            WaitUntil(() => delivered, "the bus to deliver its answers");
         }
 
         protected static byte Address(NetworkNode node)

@@ -236,7 +236,7 @@ namespace DevLayer.Tests
             activity.Completed += (sender, purpose) => purposes.Add(purpose);
 
             Assert.IsType<FailurePurpose>(Run(activity));
-            SimulatedBus.Reset();
+            Settle();
             Assert.IsType<FailurePurpose>(Assert.Single(purposes));
             Assert.Equal(ExitCode.Success, content.LastExitCode);
             Assert.Equal(Step(ActivityComponentErrorCode.Success), content.StepAndGuiMessage);
