@@ -240,9 +240,7 @@ internal class DeviceInitializer
         // steps succeed; a true success only passes when the init sequence itself succeeded.
         _initializationEventArgs.Result &= success;
 
-        // This raises the event field again rather than the local copy taken at 208, so a
-        // subscriber removed between the check and this call can make it null.
-        CommInitializeDone(this, _initializationEventArgs);
+        handler(this, _initializationEventArgs);
     }
 
     /// <summary>

@@ -136,11 +136,12 @@ namespace DevLayer
         /// <param name="device">Device to copy.</param>
         private Device(Device device)
         {
-            // Shallow copy. The clone shares the database handler, reader, initializer,
+            // Shallow copy. The clone shares the node, database handler, reader, initializer,
             // capabilities facade, feature list and level dictionaries with the source, so
             // changing one of those objects shows up in both. Disposing either instance disposes
             // the shared database handler.
             this._databaseHandler = device._databaseHandler;
+            _deviceNode = device._deviceNode;
             this.DeviceId = device.DeviceId;
             this.DisplayName = device.DisplayName;
             this.DatabaseQueryVersion = device.DatabaseQueryVersion;
@@ -692,6 +693,8 @@ namespace DevLayer
         {
             // Queries the database only when the caller did not pass a table.
             DataTable featuresAndScripts = deviceFeaturesAndScripts ?? this.GetFeaturesForDevice();
+            // Cleared first, so a later load of the same device starts from its current features.
+            this._featureAccessLevels.Clear();
             foreach (DataRow feat in featuresAndScripts.Rows)
             {
                 // A DBNull AccessLevelID converts to an empty string, which skips the row before
@@ -701,9 +704,8 @@ namespace DevLayer
                     if (AccessControl.Levels.ContainsKey((int)feat["AccessLevelID"]))
                     {
                         // The key is FeatureID, a space and FeatureValue; a NULL value gives "ID
-                        // ". Dictionary.Add throws on a duplicate key, and the dictionary is never
-                        // cleared, so running this twice for the same device, or for two rows with
-                        // the same ID and value, fails.
+                        // ". Dictionary.Add throws on a duplicate key, so two rows with the same ID
+                        // and value fail.
                         this._featureAccessLevels.Add(string.Format("{0} {1}", feat["FeatureID"], feat["FeatureValue"]), (int)feat["AccessLevelID"]);
                     }
                 }
@@ -730,12 +732,13 @@ namespace DevLayer
         /// <param name="e">Data to throw in DiagnosticsLegacyReader event.</param>
         private void OnDiagnosticsReadDone(DataChangedEventArgs e)
         {
-            if (this.DiagnosticsReadDone == null)
+            var handler = this.DiagnosticsReadDone;
+            if (handler == null)
             {
                 return;
             }
 
-            this.DiagnosticsReadDone(this, e);
+            handler(this, e);
         }
 
         /// <summary>
@@ -756,9 +759,8 @@ namespace DevLayer
         {
             try
             {
-                // Lookup by display name, version and protocol string. DatabaseQueryVersion is not
-                // used here.
-                return _databaseHandler.GetDeviceIdAndDataContainerFile(DisplayName, Version, GetProtocolString());
+                // Lookup by display name, the version used for database queries and protocol string.
+                return _databaseHandler.GetDeviceIdAndDataContainerFile(DisplayName, DatabaseQueryVersion, GetProtocolString());
             }
             catch (SQLiteException e)
             {
@@ -1001,12 +1003,13 @@ namespace DevLayer
         /// <param name="e">Data to throw.</param>
         private void OnAccessLevelSet(EventArgs e)
         {
-            if (this.AccessLevelSet == null)
+            var handler = this.AccessLevelSet;
+            if (handler == null)
             {
                 return;
             }
 
-            this.AccessLevelSet(this, e);
+            handler(this, e);
         }
 
         /// <summary>

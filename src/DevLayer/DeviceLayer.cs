@@ -482,9 +482,9 @@ namespace DevLayer
 			//Sanity check
 			if (node == null) return;
 
-			// The subscription is added on every call, so two address changes started before the
-			// first one reports will subscribe twice. The first notification removes only one of
-			// those subscriptions.
+			// Removed before it is added, so two address changes started before the first one
+			// reports hold one subscription between them.
+			_shortAddressHandler.AddressSetChanged -= InvokeSetShortAddress;
 			_shortAddressHandler.AddressSetChanged += InvokeSetShortAddress;
 			_shortAddressHandler.AssignShortAddress(node, shortAddress);
 		}
@@ -583,9 +583,7 @@ namespace DevLayer
 			//(was needed earlier to disable events when devices were loaded, this is no longer required, since we logout before loading devices)
 			if (!_fireEvents) return;
 
-			// The event field is read again here instead of using handler, so a subscriber removed
-			// after the null check can still cause a NullReferenceException.
-			DeviceAddressChanged(this, args);
+			handler(this, args);
 		}
 
 		/// <summary>

@@ -35,6 +35,7 @@ namespace DevLayer.Tests
             var device = DeviceAt(first);
             Assert.Equal(1, device.DeviceId);
             Assert.Equal("<MemoryMap />", device.MbContent);
+            Assert.Same(first, ((Device)device.Clone()).Node);
             Assert.True(device.DeviceProperties.AccessLevelRequired);
             Assert.Equal(StoreSubmbToNvram.DaliDevice, device.DeviceProperties.StoreSubmbToNvram);
             var properties = (DeviceProperties)device.DeviceProperties;
@@ -48,6 +49,25 @@ namespace DevLayer.Tests
             var other = DeviceAt(second);
             Assert.Equal(2, other.DeviceId);
             Assert.False(other.DeviceProperties.AccessLevelRequired);
+        }
+
+        [Fact]
+        public void A_device_loads_again_and_under_its_database_query_version()
+        {
+            Catalogue.Product(1, "Driver 40", "1.0").Level(1, 2, "S9026").Feature(1, "Aoc", value: 3, accessLevel: 2)
+                .Product(2, "Driver 40", "1.1", layout: "<MemoryMap />");
+            var root = new NetworkNode(ProtocolType.Dali);
+            var node = Node(root, "Driver 40", "1.0", 0);
+            DeviceLayer.GetInstance.LoadDevices(root, ApplicationProfile.Expert);
+            var device = DeviceAt(node);
+
+            device.LoadDeviceValues();
+            Assert.Equal(1, device.DeviceId);
+
+            device.DatabaseQueryVersion = "1.1";
+            device.LoadDeviceValues();
+            Assert.Equal(2, device.DeviceId);
+            Assert.Equal("<MemoryMap />", device.MbContent);
         }
 
         [Fact]

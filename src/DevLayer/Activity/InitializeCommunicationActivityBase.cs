@@ -39,11 +39,11 @@ namespace DevLayer.Activity {
 			// attached.
 			if (_proxy.InitializationRequired(rootNode) == true) {
 				_cancellationToken = new CancellationToken();
-				// Handlers are attached after the call starts; a completion raised synchronously
-				// inside InitializeCommunication would not reach them.
-				_proxy.InitializeCommunication(rootNode, ReadWriteStatus.None, ActivityContent.WriteDevice != null);
+				// Handlers are attached before the call starts, so a completion raised synchronously
+				// inside InitializeCommunication reaches them.
 				_proxy.CommInitializationDone += CommInitializationDone;
 				ActivityContent.StorageChangedEvent += HandleStorageChangedEvent;
+				_proxy.InitializeCommunication(rootNode, ReadWriteStatus.None, ActivityContent.WriteDevice != null);
 			} else {
 				InvokeDone(new SuccessPurpose());
 			}
