@@ -186,7 +186,8 @@ namespace DevLayer
                     }
                     wrData = newData;
                 } else {
-                    // Alle Daten umdrehen... A copy is reversed, so the caller's array stays as it was.
+                    // Alle Daten umdrehen...
+                    // A copy is reversed, so the caller's array stays as it was.
                     wrData = (byte[])data.Clone();
                     Array.Reverse(wrData);
                 }
