@@ -24,20 +24,20 @@ class GenericCommandProtocol : ProtocolHandlerBase
 
     private void StoreSubmbToNvram(NetworkNode node)
     {
-        ICommunicationManager commandManager = CommunicationManager.Instance;
+        ICommunicationManager commManager = CommunicationManager.Instance;
         byte[] checksum = new byte[] { STORE_TO_EEPROM_COMMAND };
 
         // The checksum covers only the single command byte, with an empty second buffer.
         var checkSum = Calculation.CalculateCheckSum(checksum, new byte[] { });
         byte data = checkSum;
-        commandManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, LOCK_ADDR, new byte[] { 0xB0 });
+        commManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, LOCK_ADDR, new byte[] { 0xB0 });
         // Sixteen zero bytes clear the parameter area before the command is written.
-        commandManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, PARAM_ADDR, new byte[16]);
-        commandManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, COMMAND_ADDR, new byte[] { STORE_TO_EEPROM_COMMAND });
-        commandManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, CHECKSUM_ADDR, new byte[] { data });
+        commManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, PARAM_ADDR, new byte[16]);
+        commManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, COMMAND_ADDR, new byte[] { STORE_TO_EEPROM_COMMAND });
+        commManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, CHECKSUM_ADDR, new byte[] { data });
         // The unlock byte goes last, after the command and checksum, and is the only write whose
         // reply is watched.
-        commandManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, LOCK_ADDR, new byte[] { UNLOCK_BYTE }, OnResultEntryCommand);
+        commManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, LOCK_ADDR, new byte[] { UNLOCK_BYTE }, OnResultEntryCommand);
     }
 
     private void OnResultEntryCommand(CommunicationMessage message)

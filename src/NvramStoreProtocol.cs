@@ -10,7 +10,7 @@ internal class NvramStoreProtocol : ProtocolHandlerBase
     private const byte LOCK_ADDR = 0x02;
     private const byte UNLOCK_BYTE = 0x55;
     private const byte LOCK_BYTE = 0xFF;
-    private const byte ACTIVATION_STATUCS_ADDR = 0x04;
+    private const byte ACTIVATION_STATUS_ADDR = 0x04;
     private const byte STORE_TO_EEPROM_COMMAND = 0x01;
 
     internal override void Start(NetworkNode node)
@@ -20,13 +20,13 @@ internal class NvramStoreProtocol : ProtocolHandlerBase
 
     private void StoreSubmbToNvram(NetworkNode node)
     {
-        ICommunicationManager commandManager = CommunicationManager.Instance;
+        ICommunicationManager commManager = CommunicationManager.Instance;
         // The three writes go in this order: lock address with 0xB0, then the store command, then
         // the unlock byte.
-        commandManager.DataContainerWrite(node, COMMAND_STORE_TO_NVRAM, LOCK_ADDR, new byte[] { 0xB0 });
-        commandManager.DataContainerWrite(node, COMMAND_STORE_TO_NVRAM, ACTIVATION_STATUCS_ADDR, new byte[] { STORE_TO_EEPROM_COMMAND });
+        commManager.DataContainerWrite(node, COMMAND_STORE_TO_NVRAM, LOCK_ADDR, new byte[] { 0xB0 });
+        commManager.DataContainerWrite(node, COMMAND_STORE_TO_NVRAM, ACTIVATION_STATUS_ADDR, new byte[] { STORE_TO_EEPROM_COMMAND });
         // Only the final unlock write has a callback, so completion depends on its reply.
-        commandManager.DataContainerWrite(node, COMMAND_STORE_TO_NVRAM, LOCK_ADDR, new byte[] { UNLOCK_BYTE }, OnResultEntryCommand);
+        commManager.DataContainerWrite(node, COMMAND_STORE_TO_NVRAM, LOCK_ADDR, new byte[] { UNLOCK_BYTE }, OnResultEntryCommand);
     }
 
     private void OnResultEntryCommand(CommunicationMessage message)

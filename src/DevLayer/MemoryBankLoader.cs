@@ -120,7 +120,7 @@ namespace DevLayer
                 (UInt16)memoryBankItem.DC,
                 (Byte)memoryBankItem.Addr,
                 (Byte)(memoryBankItem.Count * memoryBankItem.Size),
-                CommmanagerOnDataChanged,
+                CommManagerOnDataChanged,
                 transactionId =>
                 {
                     // The handler can only be stored once the communication manager reports the
@@ -149,7 +149,7 @@ namespace DevLayer
                 (UInt16)memoryBankItem.DC,
                 (Byte)memoryBankItem.Addr,
                 data,
-                CommmanagerOnDataChanged,
+                CommManagerOnDataChanged,
                 transactionId =>
                 {
                     if (handler != null) SetHandler(transactionId, handler);
@@ -197,7 +197,7 @@ namespace DevLayer
                 (UInt16)memoryBankItem.DC,
                 (Byte)memoryBankItem.Addr,
                 wrData,
-                CommmanagerOnDataChanged,
+                CommManagerOnDataChanged,
                 transactionId =>
                 {
                     if (handler != null) SetHandler(transactionId, handler);
@@ -208,7 +208,7 @@ namespace DevLayer
 
         #endregion public methods
         #region private methods
-        private void CommmanagerOnDataChanged(CommunicationMessage message)
+        private void CommManagerOnDataChanged(CommunicationMessage message)
         {
             // Replies whose transaction has no registered handler are ignored entirely, including
             // the byte order correction.

@@ -43,11 +43,11 @@ namespace DevLayer.Activity
             }
 
             var nodePropertiesProxy = new NodePropertiesProxy(ActivityContent.CommunicationManager);
-            var deviceAddress = nodePropertiesProxy.GetUniqueChipId(node);
+            var chipUid = nodePropertiesProxy.GetUniqueChipId(node);
             // Only a non-empty chip id is logged; the final result still comes from
             // base.RunActivity.
-            if (!string.IsNullOrEmpty(deviceAddress))
-            {   InvokeLoggableEvent(string.Format(Strings.UiString18, deviceAddress), ActivitiesInterface.LoggableEventArgs.Levels.Information, ActivitiesInterface.LoggableEventArgs.Type.MainActivity);
+            if (!string.IsNullOrEmpty(chipUid))
+            {   InvokeLoggableEvent(string.Format(Strings.UiString18, chipUid), ActivitiesInterface.LoggableEventArgs.Levels.Information, ActivitiesInterface.LoggableEventArgs.Type.MainActivity);
             }
 
             base.RunActivity();
