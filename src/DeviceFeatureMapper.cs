@@ -463,8 +463,7 @@ internal static class DeviceFeatureMapper
           deviceProperties.AvailableInterfaces = new List<string>();
           for (var index = 0; index < interfaces.Length; index++)
           {
-               var supportedInterface = interfaces[index];
-               deviceProperties.AvailableInterfaces.Add(supportedInterface.Trim());
+               deviceProperties.AvailableInterfaces.Add(interfaces[index].Trim());
           }
      }
 
@@ -713,8 +712,7 @@ internal static class DeviceFeatureMapper
           // match.
           if (parameters.ContainsKey(MTP_AVAILABLE_NTCS))
           {
-               var value = parameters[MTP_AVAILABLE_NTCS];
-               var availableNtcs = value.Split(';');
+               var availableNtcs = parameters[MTP_AVAILABLE_NTCS].Split(';');
                deviceProperties.Ntc1Selectable = availableNtcs.Contains(EmbeddedStringStore.LookupString(10850));
                deviceProperties.Ntc2Selectable = availableNtcs.Contains(EmbeddedStringStore.LookupString(10860));
                deviceProperties.Ntc3Selectable = availableNtcs.Contains(EmbeddedStringStore.LookupString(10899));

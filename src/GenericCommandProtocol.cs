@@ -25,16 +25,13 @@ class GenericCommandProtocol : ProtocolHandlerBase
     private void StoreSubmbToNvram(NetworkNode node)
     {
         ICommunicationManager commManager = CommunicationManager.Instance;
-        byte[] checksum = new byte[] { STORE_TO_EEPROM_COMMAND };
-
         // The checksum covers only the single command byte, with an empty second buffer.
-        var checkSum = Calculation.CalculateCheckSum(checksum, new byte[] { });
-        byte data = checkSum;
+        var checkSum = Calculation.CalculateCheckSum(new byte[] { STORE_TO_EEPROM_COMMAND }, new byte[] { });
         commManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, LOCK_ADDR, new byte[] { 0xB0 });
         // Sixteen zero bytes clear the parameter area before the command is written.
         commManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, PARAM_ADDR, new byte[16]);
         commManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, COMMAND_ADDR, new byte[] { STORE_TO_EEPROM_COMMAND });
-        commManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, CHECKSUM_ADDR, new byte[] { data });
+        commManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, CHECKSUM_ADDR, new byte[] { checkSum });
         // The unlock byte goes last, after the command and checksum, and is the only write whose
         // reply is watched.
         commManager.DataContainerWrite(node, GENERIC_COMMAND_ENTRY, LOCK_ADDR, new byte[] { UNLOCK_BYTE }, OnResultEntryCommand);

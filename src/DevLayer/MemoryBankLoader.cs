@@ -248,12 +248,10 @@ namespace DevLayer
 
                 if(_handlers[message.TransactionId] != null)
                 {
-                    var h = _handlers;
-                    int tId = message.TransactionId;
                     // Removing the entry's own invocation list from itself leaves null, so every
                     // handler registered for a transaction runs for one reply only, and the entry
                     // is then dropped below.
-                    h[tId] = (EventHandler<DataChangedEventArgs>)Delegate.Remove(h[tId], _handlers[message.TransactionId]);
+                    _handlers[message.TransactionId] = (EventHandler<DataChangedEventArgs>)Delegate.Remove(_handlers[message.TransactionId], _handlers[message.TransactionId]);
                 }
 
                 if (_handlers[message.TransactionId] == null)

@@ -32,7 +32,7 @@ namespace DevLayer.Activity {
 				if (ActivityContent.WriteDevice != null) {
 					// Records the written device's identifier and advances batch progress only on
 					// success.
-					ActivityContent.UniqueDeviceIds.Add(((NetworkLayout.NodeInfo)ActivityContent.WriteDevice.Node.NodeInfo).DeviceIdentifier);
+					ActivityContent.UniqueDeviceIds.Add(ActivityContent.WriteDevice.Node.NodeInfo.DeviceIdentifier);
 				}
 				ActivityContent.BatchProgress += 1;
 				InvokeDone(new SuccessPurpose());

@@ -231,8 +231,7 @@ namespace DevLayer.Activity
 
         private bool CheckConfiguredAddress()
         {
-            bool multipleDeviceConfiguring = _activityContent.MultipleDeviceConfiguring;
-            if (multipleDeviceConfiguring || _activityContent.CommissionAll)
+            if (_activityContent.MultipleDeviceConfiguring || _activityContent.CommissionAll)
             {
                 InvokeLoggableEvent(Strings.UiString07, LoggableEventArgs.Levels.Low);
                 _activityContent.SetCurrentStep(Enum.GetName(typeof(IdentifyDeviceActivityStep), IdentifyDeviceActivityStep.ShowAddressingActivity));

@@ -59,9 +59,7 @@ namespace DevLayer.Activity
         /// two out values are discarded.
         /// </summary>
         protected bool DevicePresent(NetworkLayout.NetworkNode node)
-        {   var done = _comProxy.InitializationRequiresUserAction(node, out var _, out var _) == false;
-
-            return done;
+        {   return _comProxy.InitializationRequiresUserAction(node, out var _, out var _) == false;
         }
     }
 }
