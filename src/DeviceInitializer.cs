@@ -236,8 +236,9 @@ internal class DeviceInitializer
             // to AccessLevel), so there is no result from the proxy to merge with.
             _initializationEventArgs = new StatusEventArgs(success, false);
         }
-        // Result is ANDed, so a failed init sequence (stored at 144) stays failed even if later
-        // steps succeed; a true success only passes when the init sequence itself succeeded.
+        // Result is ANDed, so a failed init sequence (stored in CommInitializationDone) stays
+        // failed even if later steps succeed; a true success only passes when the init sequence
+        // itself succeeded.
         _initializationEventArgs.Result &= success;
 
         handler(this, _initializationEventArgs);
